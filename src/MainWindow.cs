@@ -17,6 +17,9 @@ public partial class MainWindow : Window
     private bool _assinando;
     private bool _concluido;
     private bool _operandoToken;
+    // O carregamento do documento em curso (desafio e leitura do token); um novo pedido não
+    // descarta _api enquanto ele não termina.
+    private Task _carregamento = Task.CompletedTask;
     private string? _cpfEsperado;
     private string? _erroDesafio;
 
@@ -57,11 +60,11 @@ public partial class MainWindow : Window
         var novo = LaunchRequest.Parse(link);
         if (novo == null) return;
 
-        // A new request would dispose _api while a sign or token call may still be using it, so it
-        // is dropped instead of queued.
-        if (_assinando || _operandoToken)
+        // A new request would dispose _api while a load, sign or token call may still be using it,
+        // so it is dropped instead of queued.
+        if (_assinando || _operandoToken || !_carregamento.IsCompleted)
         {
-            Status("Um documento ainda está sendo assinado. O novo pedido será ignorado — tente de novo em instantes.");
+            Status("Um documento ainda está sendo aberto ou assinado. O novo pedido será ignorado — tente de novo em instantes.");
             return;
         }
 
@@ -77,7 +80,7 @@ public partial class MainWindow : Window
         BotaoAssinar.IsEnabled = true;
         Status("Novo documento recebido do SyteVia…");
 
-        await CarregarDesafioAsync();
+        await (_carregamento = CarregarDesafioAsync());
         if (_erroDesafio != null)
         {
             Status(_erroDesafio);
@@ -105,7 +108,7 @@ public partial class MainWindow : Window
         // refreshes the list when it finishes, so the order they finish in does not matter.
         var tarefaDesafio = CarregarDesafioAsync();
         var tarefaToken = PreCarregarTokenAsync();
-        await Task.WhenAll(tarefaDesafio, tarefaToken);
+        await (_carregamento = Task.WhenAll(tarefaDesafio, tarefaToken));
 
         // Without a challenge there is no CPF to match and no document to sign, so certificate
         // preselection is skipped.
@@ -132,7 +135,7 @@ public partial class MainWindow : Window
         {
             var desafio = await _api.DesafioAsync();
             DocumentoTexto.Text = string.IsNullOrWhiteSpace(desafio.Documento) ? "Documento" : desafio.Documento;
-            var cpf = string.IsNullOrWhiteSpace(desafio.Cpf) ? "" : "  ·  CPF " + Mascarar(desafio.Cpf);
+            var cpf = string.IsNullOrWhiteSpace(desafio.Cpf) ? "" : "  ·  CPF " + Mascarar(NormalizarCpf(desafio.Cpf) ?? desafio.Cpf);
             SignatarioTexto.Text = "Signatário: " + desafio.Signatario + cpf;
             // Stored in its 11-digit form, or null when it has no usable CPF; with null no
             // certificate is treated as the signer's.
