@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows;
@@ -13,7 +14,7 @@ public partial class DiagnosticsWindow : Window
     {
         InitializeComponent();
         Escrever("SyteVia Assinador — modo de teste");
-        Escrever("Versão: " + (System.Reflection.CustomAttributeExtensions.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>(System.Reflection.Assembly.GetExecutingAssembly())?.InformationalVersion ?? "não informada"));
+        Escrever("Versão: " + (Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "não informada"));
         Escrever($"Windows: {Environment.OSVersion.VersionString} ({(Environment.Is64BitProcess ? "64 bits" : "32 bits")})");
         Escrever("");
         Escrever("Drivers de token encontrados neste computador:");

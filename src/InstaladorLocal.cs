@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 
 using Microsoft.Win32;
 
@@ -37,7 +38,7 @@ internal static class InstaladorLocal
                 File.Move(temporario, destino, true);
             }
 
-            using var key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\sytevia-signer");
+            using var key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + Protocolo);
             if (key == null)
             {
                 mensagem = "O Windows não permitiu habilitar a abertura automática pelo SyteVia.";
@@ -63,7 +64,7 @@ internal static class InstaladorLocal
         }
     }
 
-    private static string VersaoAtual() => System.Reflection.CustomAttributeExtensions.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>(System.Reflection.Assembly.GetExecutingAssembly())?.InformationalVersion ?? System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "";
+    private static string VersaoAtual() => Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "";
 
     private static void EncerrarVersaoAnterior(string destino)
     {
