@@ -475,11 +475,7 @@ public partial class MainWindow : Window
                            erro.Message.Contains("conjunto de chaves", StringComparison.OrdinalIgnoreCase) ||
                            erro.Message.Contains("Keyset", StringComparison.OrdinalIgnoreCase) ||
                            erro.Message.Contains("chave privada", StringComparison.OrdinalIgnoreCase);
-            var titulo = semChave
-                ? "A chave privada deste certificado não está disponível neste computador.\n\n" +
-                  "Isso costuma acontecer quando o certificado foi importado sem a senha do arquivo .pfx, quando ele pertence a outro usuário do Windows ou quando o token/cartão não está conectado.\n\n" +
-                  "Conecte o token (A3) e escolha o certificado marcado como \"A3 (token ou cartão)\", ou reinstale o certificado A1 a partir do arquivo .pfx original."
-                : erro.Message;
+            var titulo = semChave ? AssinadorWindows.MensagemChaveIndisponivel : erro.Message;
             Status(semChave ? "Este certificado não tem a chave privada neste computador. Escolha outro certificado." : "Não foi possível assinar: " + erro.Message);
             MessageBox.Show("Não foi possível assinar com este certificado.\n\n" + titulo, "Erro", MessageBoxButton.OK, MessageBoxImage.Error);
         }

@@ -50,7 +50,7 @@ public partial class App : Application
     private static string DetalhesDaExcecao(Exception exception)
     {
         // TargetInvocationException esconde a causa real; desembrulha para o erro útil aparecer.
-        var partes = new System.Collections.Generic.List<string>();
+        var partes = new List<string>();
         for (Exception? atual = exception; atual != null && partes.Count < 6; atual = atual.InnerException)
         {
             if (!string.IsNullOrWhiteSpace(atual.Message) && !partes.Contains(atual.Message))
