@@ -44,7 +44,7 @@ public static class CpfDoCertificado
                 // Both tags are [0] constructed. The first is otherName inside the SAN; the second
                 // is the explicit wrapper around its value.
                 var entrada = new Asn1Tag(TagClass.ContextSpecific, 0, true);
-                var outroNome = new Asn1Tag(TagClass.ContextSpecific, 0, true);
+                var tagDoValor = new Asn1Tag(TagClass.ContextSpecific, 0, true);
 
                 // Other GeneralName kinds, such as email or DNS, are skipped whole so the reader
                 // stays aligned on the next entry.
@@ -60,7 +60,7 @@ public static class CpfDoCertificado
                 // read, because seq is a separate reader.
                 if (oid != OidPessoaFisica && oid != OidResponsavelPessoaJuridica) continue;
 
-                var valor = seq.ReadSequence(outroNome);
+                var valor = seq.ReadSequence(tagDoValor);
                 var conteudo = LerConteudo(valor);
                 if (conteudo == null) continue;
 
